@@ -12,7 +12,11 @@ namespace mbregdef
         U32,
         S32,
         F32,
-        Ascii
+        Ascii,
+        // Names the layouts use: a one-word UINT8 is read as one 16-bit word.
+        UINT8 = U16,
+        UINT16 = U16,
+        FLOAT32 = F32
     }
 
     public enum Endianness
@@ -20,7 +24,9 @@ namespace mbregdef
         BigEndian,
         LittleEndian,
         BigEndianByteSwap,
-        LittleEndianByteSwap
+        LittleEndianByteSwap,
+        ABCD = BigEndian,
+        BADCFEHG = BigEndianByteSwap
     }
 
 

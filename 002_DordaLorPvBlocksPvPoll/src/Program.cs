@@ -1,5 +1,3 @@
-using DordaLor.PvBlocks.PvPoll.OutputFormatters;
-using DordaLor.PvBlocks.PvPoll.SystemInfo;
 using Spectre.Console;
 using Spectre.Console.Cli;
 using System.Collections.Concurrent;
@@ -28,6 +26,9 @@ namespace DordaLor.PvBlocks.PvPoll
           .WithExample("poll", "-d", "ms57", "49", "/dev/tty.usbserial-AU05T7YK", "19200E1" , "--csv")
           .WithExample("poll", "-d", "ms57", "49", "/dev/tty.usbserial-AU05T7YK", "19200E1", "--csv", "-i","10","--sync")
           .WithDescription("Polls modbus registers specified in config file.");
+        config.AddCommand<MultiPollCommand>("multipoll")
+          .WithExample("multipoll", "config.json", "1", "COM3", "9600N1")
+          .WithDescription("Polls modbus registers specified in the config file given first.");
         config.AddCommand<CreateCommand>("create")
           .WithExample("create", "-m", "pvmon", "-f", "config.json")
           .WithDescription("Creates example config output.");
