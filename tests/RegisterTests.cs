@@ -1,0 +1,23 @@
+using mbregdef;
+
+namespace PvPoll.Tests;
+
+public class RegisterTests
+{
+    private static MbRegister Register(RegisterType format, params ushort[] words) => new() { Format = format, Ushorts = words };
+
+    [Fact]
+    public void ValuesFollowEachFormatsWordOrder()
+    {
+        // 1.5f is 0x3FC00000: word 0 holds the high half.
+        Assert.Equal("1.5", Register(RegisterType.F32, 0x3FC0, 0x0000).ValueString);
+        Assert.Equal("1.500", Register(RegisterType.F32, 0x3FC0, 0x0000).ValueStringShort);
+        Assert.Equal("65538", Register(RegisterType.U32, 1, 2).ValueString);
+        Assert.Equal("131073", Register(RegisterType.S32, 1, 2).ValueStringShort);
+        Assert.Equal("7", Register(RegisterType.U16, 7, 0).ValueString);
+        Assert.Equal("A", Register(RegisterType.Ascii, 65, 0).ValueStringShort);
+
+        var definition = new ModbusDefinition { MbRegisters = [Register(RegisterType.F32), Register(RegisterType.UINT8), Register(RegisterType.U32), Register(RegisterType.Ascii)] };
+        Assert.Equal(6, definition.WordLength);
+    }
+}
