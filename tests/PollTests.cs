@@ -19,7 +19,7 @@ public class PollTests
         return link;
     }
 
-    private static string Row(string output) => Regex.Match(output, $"^{Timestamp};(.*)$", RegexOptions.Multiline).Groups[1].Value;
+    public static string Row(string output) => Regex.Match(output, $"^{Timestamp};(.*)$", RegexOptions.Multiline).Groups[1].Value;
 
     [Fact]
     public void PollAndMultipollPrintTheDevicesRegisters()

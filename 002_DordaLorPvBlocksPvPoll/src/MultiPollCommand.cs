@@ -142,7 +142,7 @@ namespace DordaLor.PvBlocks.PvPoll
 
                 if (settings.Influxdb)
                 {
-                    AnsiConsole.MarkupLine("WUploading to influxdb: [bold yellow]" + settings.Hostname + "[/]");
+                    AnsiConsole.MarkupLine("Uploading to influxdb: [bold yellow]" + settings.Hostname + "[/]");
                 }
 
                 bool keepRunning = true;
