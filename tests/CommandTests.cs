@@ -7,12 +7,16 @@ namespace PvPoll.Tests;
 public class CommandTests
 {
     [Fact]
-    public void ListDevicesPrintsTheCatalogueInOrder()
+    public void ListDevicesPrintsTheCatalogueInOrderAfterAnyDebugArguments()
     {
         using var pvpoll = new Pvpoll();
         var (code, output) = pvpoll.Run("list", "devices");
         Assert.Equal(0, code);
         Assert.Equal(["pvmon", "ms57", "mc20", "tsh330", "rr1070"], output.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+
+        (code, output) = pvpoll.Run("list", "devices", "--debug-arguments");
+        Assert.Equal(0, code);
+        Assert.Equal(["list", "devices", "--debug-arguments", "pvmon", "ms57", "mc20", "tsh330", "rr1070"], output.Split('\n', StringSplitOptions.RemoveEmptyEntries));
     }
 
     [Fact]

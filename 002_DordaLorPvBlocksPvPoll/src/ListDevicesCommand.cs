@@ -14,6 +14,10 @@ namespace DordaLor.PvBlocks.PvPoll
 
         public override int Execute(CommandContext context, Settings settings)
         {
+            if (settings.DebugArguments)
+            {
+                Console.WriteLine(string.Join(Environment.NewLine, context.Arguments));
+            }
             Instruments instruments = new Instruments();
             // Each access to ModbusDevices builds a new list; here it is read only once per run.
             foreach(ModbusDefinition definition in instruments.ModbusDevices)

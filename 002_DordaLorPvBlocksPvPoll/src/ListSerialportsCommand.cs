@@ -14,6 +14,10 @@ namespace DordaLor.PvBlocks.PvPoll
 
         public override int Execute(CommandContext context, Settings settings)
         {
+            if (settings.DebugArguments)
+            {
+                Console.WriteLine(string.Join(Environment.NewLine, context.Arguments));
+            }
             // The array can be empty, and then only the heading is printed. The names come back in
             // no guaranteed order.
             string[]  supportedPorts = SerialPort.GetPortNames();

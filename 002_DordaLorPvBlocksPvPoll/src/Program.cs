@@ -34,8 +34,9 @@ namespace DordaLor.PvBlocks.PvPoll
           .WithDescription("Creates example config output.");
 
         // Commands under "list" take settings derived from SystemSettings, so both list commands
-        // share one settings base.
-        config.AddBranch<SystemSettings>("list",sys => {
+        // share one settings base. The branch itself has no settings, so each list command owns
+        // --debug-arguments and binds it when it is given after the command's name.
+        config.AddBranch("list",sys => {
           sys.SetDescription("list items");
 
           sys.AddCommand<ListSerialportsCommand>("serialports")
