@@ -15,10 +15,11 @@ public class InfluxDbTests
         string link = PollTests.Pvmon(pvpoll);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        string host = "localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        string host = "localhost:" + port;
         string data = Path.Combine(pvpoll.Dir, "influx");
-        pvpoll.Stub("influxdb.py", host.Split(':')[1], "secret", data);
+        pvpoll.Stub("influxdb.py", port.ToString(), "secret", data);
         pvpoll.Environment["SSL_CERT_FILE"] = Path.Combine(data, "cert.pem");
 
         var (code, output) = pvpoll.Run("poll", "-d", "pvmon", "1", link, "--influxdb", "-h", host, "-o", "org", "-b", "tagged", "-t", "secret", "--tag", "site1");
