@@ -32,11 +32,11 @@ namespace mbregdef
                     case RegisterType.U32:
                         return ConvertToUInt32().ToString();
                     case RegisterType.S32:
-                        return ConvertToInt().ToString();
+                        return ((int)ConvertToUInt32()).ToString();
                     case RegisterType.U16:
                         return ConvertToInt().ToString();
                     case RegisterType.S16:
-                        return ConvertToInt().ToString();
+                        return ((short)Ushorts[0]).ToString();
                     default:
                         throw new ArgumentOutOfRangeException(nameof(Format), $"Not expected direction value: {Format}");
                 }
@@ -58,11 +58,11 @@ namespace mbregdef
                     case RegisterType.U32:
                         return ConvertToUInt32().ToString();
                     case RegisterType.S32:
-                        return ConvertToInt().ToString();
+                        return ((int)ConvertToUInt32()).ToString();
                     case RegisterType.U16:
                         return ConvertToInt().ToString();
                     case RegisterType.S16:
-                        return ConvertToInt().ToString();
+                        return ((short)Ushorts[0]).ToString();
                     default:
                         throw new ArgumentOutOfRangeException(nameof(Format), $"Not expected direction value: {Format}");
                 }
