@@ -92,9 +92,15 @@ public class PollTests
             Assert.Contains(message, Regex.Replace(output, @"\s+", " "));
         }
 
-        var (silent, timedOut) = pvpoll.Run("poll", "-d", "pvmon", "2", link);
-        Assert.Equal(0, silent);
-        Assert.Contains("The operation has timed out.", timedOut);
-        Assert.Equal("0;0;0;0", Row(timedOut));
+        // A unit that does not answer gives its error and no row, on the console or in the file.
+        pvpoll.Run("create", "-m", "pvmon", "-f", "pvmon.json");
+        foreach (string command in new[] { "poll -d pvmon", "multipoll pvmon.json" })
+        {
+            var (silent, timedOut) = pvpoll.Run($"{command} 2 {link} --csv -f silent.csv".Split(' '));
+            Assert.Equal(0, silent);
+            Assert.Contains("The operation has timed out.", timedOut);
+            Assert.Empty(Row(timedOut));
+        }
+        Assert.Single(File.ReadAllLines(Path.Combine(pvpoll.Dir, "silent.csv")));
     }
 }

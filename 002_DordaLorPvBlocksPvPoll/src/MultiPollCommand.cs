@@ -214,47 +214,48 @@ namespace DordaLor.PvBlocks.PvPoll
                     var next = currentdateTime + TimeSpan.FromSeconds(interval);
                     next = new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, next.Second);
 
-                    // The returned array is ignored. If the poll fails, the registers keep their
-                    // previous values and a row is still written.
-                    await Poll(mb, (byte)settings.NodeId,settings.Port, baudrate, parity, stopbits);
-
-                    // The timestamp is taken before the poll, in local time without an offset.
-                    txt = currentdateTime.ToString("yyyy-MM-ddTHH:mm:ss");
-                    if (settings.Csv)
+                    // A failed poll prints its error and returns null. No row is written for it, so
+                    // old register values are never passed off as a new reading.
+                    if (await Poll(mb, (byte)settings.NodeId,settings.Port, baudrate, parity, stopbits) != null)
                     {
-                        await sw.WriteAsync(txt);
-                    }
-
-                    Console.Write(txt);
-
-                    foreach (var reg in mb.MbRegisters)
-                    {
-                        if (reg.EnableExport)
+                        // The timestamp is taken before the poll, in local time without an offset.
+                        txt = currentdateTime.ToString("yyyy-MM-ddTHH:mm:ss");
+                        if (settings.Csv)
                         {
-                            if (settings.Csv)
-                            {
-                                // The CSV file gets the full ValueString while the console gets
-                                // ValueStringShort, so the two outputs can differ in precision.
-                                await sw.WriteAsync(";" + reg.ValueString);
-                            }
-
-                            Console.Write(";" + reg.ValueStringShort);
+                            await sw.WriteAsync(txt);
                         }
 
-                    }
+                        Console.Write(txt);
 
-                    Console.WriteLine();
-                    if (settings.Csv)
-                    {
-                        await sw.WriteLineAsync();
-                        await sw.FlushAsync();
-                    }
+                        foreach (var reg in mb.MbRegisters)
+                        {
+                            if (reg.EnableExport)
+                            {
+                                if (settings.Csv)
+                                {
+                                    // The CSV file gets the full ValueString while the console gets
+                                    // ValueStringShort, so the two outputs can differ in precision.
+                                    await sw.WriteAsync(";" + reg.ValueString);
+                                }
 
-                    if (settings.Influxdb)
-                    {
-                        // Runs synchronously inside the loop and opens a new client on every
-                        // reading, so a slow server delays the next sample.
-                        ExportToInfluxDb(settings, mb.MbRegisters, currentdateTime);
+                                Console.Write(";" + reg.ValueStringShort);
+                            }
+
+                        }
+
+                        Console.WriteLine();
+                        if (settings.Csv)
+                        {
+                            await sw.WriteLineAsync();
+                            await sw.FlushAsync();
+                        }
+
+                        if (settings.Influxdb)
+                        {
+                            // Runs synchronously inside the loop and opens a new client on every
+                            // reading, so a slow server delays the next sample.
+                            ExportToInfluxDb(settings, mb.MbRegisters, currentdateTime);
+                        }
                     }
 
                     // Without an interval, exactly one reading is taken.
@@ -459,7 +460,7 @@ namespace DordaLor.PvBlocks.PvPoll
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine("[red]" + ex.Message + "[/]");
+                AnsiConsole.MarkupLine("[red]" + Markup.Escape(ex.Message) + "[/]");
                 return null;
             }
 
