@@ -108,7 +108,7 @@ namespace mbregdef
         /// <summary>
         /// Word 0 is the high half: {1, 2} gives 65536 * 1 + 2 = 65538.
         /// </summary>
-        private uint ConvertToUInt32() => 65536 * (UInt32)Ushorts[0] + (UInt32)Ushorts[1];
+        private uint ConvertToUInt32() => 65536 * (UInt32)Ushorts[0] + Ushorts[1];
         double ConvertToDouble() => ConvertUint16sToFloat(Ushorts);
 
         [JsonIgnore]
